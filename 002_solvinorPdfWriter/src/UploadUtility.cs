@@ -216,6 +216,7 @@ namespace solvinor.PdfWriter {
 					case "DSA":
 						oSFTP.PreferredHostKeyAlgorithms = EnterpriseDT.Net.Ssh.SSHPublicKeyAlgorithm.DSA;
 						goto case "AUTOMATIC"; // C# fallthrough
+					case null:
 					case "":
 					case "AUTOMATIC":
 

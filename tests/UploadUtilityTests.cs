@@ -94,7 +94,7 @@ namespace solvinor.PdfWriter.Tests {
 			Assert.Equal("640", stat.StandardOutput.ReadToEnd().Trim());
 		}
 
-		// No message but the first says "tries": none of these is tried twice.
+		// None of these is tried twice, so no message says "tries".
 		[Theory]
 		[InlineData("FTP", "missing.txt", "none", "password", "", "", "Cannot upload file. The local file 'missing.txt' does not exist.")]
 		[InlineData("FTP", null, "none", "password", "", "1,x", "Upload retry intervals '1,x' must be a list of numbers separated by a comma.")]

@@ -167,6 +167,9 @@ namespace solvinor.PdfWriter {
 			catch {
 				throw;
 			}
+			finally {
+				wc.Dispose();
+			}
 
 		}
 
@@ -181,10 +184,14 @@ namespace solvinor.PdfWriter {
 
 			oFTP.UserName = userName;
 			oFTP.Password = password;
-			oFTP.Connect();
+			try {
+				oFTP.Connect();
 
-			oFTP.UploadFile(localFile, remoteFile);
-			oFTP.Close(true);
+				oFTP.UploadFile(localFile, remoteFile);
+			}
+			finally {
+				oFTP.Close(true);
+			}
 
 		}
 
@@ -332,20 +339,25 @@ namespace solvinor.PdfWriter {
 
 				oSFTP.Connect();
 
-				hint = "Call UploadFile";
+				try {
 
-				oSFTP.UploadFile(localFile, remoteFile);
+					hint = "Call UploadFile";
 
-				if (!string.IsNullOrEmpty(permissions)) {
+					oSFTP.UploadFile(localFile, remoteFile);
 
-					hint = "Change permissions";
+					if (!string.IsNullOrEmpty(permissions)) {
 
-					oSFTP.ChangeMode(permissions, remoteFile);
+						hint = "Change permissions";
+
+						oSFTP.ChangeMode(permissions, remoteFile);
+					}
+
+					hint = "Close";
+
 				}
-
-				hint = "Close";
-
-				oSFTP.Close(true);
+				finally {
+					oSFTP.Close(true);
+				}
 
 				hint = "Done";
 

@@ -1,11 +1,3 @@
-using System.Security;
-using System.Security.Permissions;
-using System.Runtime.CompilerServices;
-using System.Runtime.Serialization.Formatters;
-using Microsoft.Win32;
-using System.ComponentModel.Design.Serialization;
-using System.Drawing.Design;
-
 namespace solvinor.PdfWriter
 {
     /// <summary>

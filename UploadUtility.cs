@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace solvinor.PdfWriter {
 	[ProgId("solvinor.PdfWriter.Upload")]

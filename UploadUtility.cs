@@ -58,7 +58,7 @@ namespace solvinor.PdfWriter {
 						uploadRetryIntervals = new double[0];
 					}
 					else {
-						uploadRetryIntervals = Array.ConvertAll((retries ?? string.Empty).Split(new char[] { ',' }), double.Parse);
+						uploadRetryIntervals = Array.ConvertAll(retries.Split(new char[] { ',' }), double.Parse);
 					}
 				}
 
@@ -136,34 +136,18 @@ namespace solvinor.PdfWriter {
 			}
 			catch (System.Net.WebException ex) {
 
-				string responseDescription = "";
-				HttpStatusCode statusCode = HttpStatusCode.InternalServerError;
+				if (ex.Response != null) {
 
-				try {
+					HttpWebResponse lastResponse = ex.Response as HttpWebResponse;
 
-					if (ex.Response != null) {
-
-						HttpWebResponse lastResponse = ex.Response as HttpWebResponse;
-
-						// The following are still available
-						statusCode = lastResponse.StatusCode;
-						responseDescription = lastResponse.StatusDescription;
-
-						throw new Exception(string.Format("Error uploading to {0}. {1} Response {2}: {3}", url, ex.Message, (int)statusCode, responseDescription));
-
-					}
-					else {
-						throw new Exception(string.Format("Error uploading to {0}.\n{1}{2}", url, ex.Message, ((ex.InnerException == null) ? "" : "\n" + ex.InnerException.Message)));
-					}
+					// The following are still available
+					throw new Exception(string.Format("Error uploading to {0}. {1} Response {2}: {3}", url, ex.Message, (int)lastResponse.StatusCode, lastResponse.StatusDescription));
 
 				}
-				catch {
-					throw;
+				else {
+					throw new Exception(string.Format("Error uploading to {0}.\n{1}{2}", url, ex.Message, ((ex.InnerException == null) ? "" : "\n" + ex.InnerException.Message)));
 				}
 
-			}
-			catch {
-				throw;
 			}
 			finally {
 				wc.Dispose();
